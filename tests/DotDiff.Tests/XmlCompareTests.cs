@@ -1,0 +1,69 @@
+using System.Linq;
+using System.Xml;
+using Xunit;
+
+namespace DotDiff.Tests {
+    /// <summary>
+    /// The comparing jobs of <see cref="DotDiff.XmlCompare"/>, run the way a caller runs them.
+    /// </summary>
+    public class XmlCompareTests {
+        #region Documents
+        private const string OldShop = "<shop><item><id>1</id><name>Tea</name></item><item><id>2</id><name>Jam</name></item></shop>";
+        private const string NewShop = "<shop><item><id>1</id><name>Green tea</name></item><item><id>2</id><name>Jam</name></item><item><id>3</id><name>Rice</name></item></shop>";
+        #endregion
+
+        #region Helpers
+        /// <summary>
+        /// A compare of the two shops with records matched by their id child.
+        /// </summary>
+        private static XmlCompare LoadShops() {
+            XmlCompare compare = new XmlCompare();
+            compare.LoadOldDocXml(OldShop);
+            compare.LoadNewDocXml(NewShop);
+            compare.IdNode = "id";
+            return compare;
+        }
+        #endregion
+
+        #region Tests
+        [Fact]
+        public void IdNodeMatchesRecordsByTheirIdentifier() {
+            XmlCompare compare = LoadShops();
+            compare.Compare();
+            Assert.Equal(new[] { "/shop/item[id=\"1\"]/name", "/shop/item[id=\"3\"]" },
+                compare.Differences.Select(d => d.XPath));
+        }
+
+        [Fact]
+        public void GenerateDifferenceGraphComparesAndRebuildsAncestors() {
+            XmlCompare compare = LoadShops();
+            XmlDocument graph = compare.GenerateDifferenceGraph();
+            Assert.Equal("<shop><item><id>1</id><name>Green tea</name></item><item><id>3</id><name>Rice</name></item></shop>",
+                graph.OuterXml);
+        }
+
+        [Fact]
+        public void MergeAllLeavesNothingToCompare() {
+            XmlCompare compare = LoadShops();
+            compare.Compare();
+            compare.MergeAll();
+            Assert.Empty(compare.Differences);
+            Assert.Equal(NewShop, compare.OldDoc.OuterXml);
+            compare.Compare();
+            Assert.Empty(compare.Differences);
+        }
+
+        [Fact]
+        public void MergeNodeIsRemovedByUpdateDifferences() {
+            XmlCompare compare = LoadShops();
+            compare.Compare();
+            DiffInstance changed = compare.Differences[0];
+            compare.MergeNode(changed);
+            Assert.Contains(changed, compare.Differences);
+            compare.UpdateDifferences();
+            Assert.Equal(new[] { "/shop/item[id=\"3\"]" }, compare.Differences.Select(d => d.XPath));
+            Assert.Equal("Green tea", compare.OldDoc.SelectSingleNode("/shop/item[id=\"1\"]/name").InnerText);
+        }
+        #endregion
+    }
+}
