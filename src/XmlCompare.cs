@@ -238,7 +238,8 @@ namespace DotDiff {
                 DiffInstance addition = new DiffInstance();
                 addition.NewXml = node;
                 addition.OldXml = nodeFrom;
-                // Difference is not set, so it keeps the enum default.
+                // A node found in the old document with other text is different, else missing.
+                addition.Difference = (nodeFrom == null) ? DiffType.Missing : DiffType.Different;
                 addition.XPath = this.xmlFunctions.GetXPath(node, nsMgr, IdNode);
                 this.differences.Add(addition);
             } else {

@@ -27,6 +27,25 @@ namespace DotDiff.Tests {
 
         #region Tests
         [Fact]
+        public void CompareReportsDifferentAndMissingNodes() {
+            XmlCompare compare = new XmlCompare();
+            compare.LoadOldDocXml("<shop><price cur=\"EUR\">5</price></shop>");
+            compare.LoadNewDocXml("<shop><price cur=\"EUR\">6</price><note>new</note></shop>");
+            compare.Compare();
+            Assert.Collection(compare.Differences,
+                d => {
+                    Assert.Equal(DiffType.Different, d.Difference);
+                    Assert.Equal("/shop/price[@cur=\"EUR\"]", d.XPath);
+                    Assert.Same(compare.OldDoc.DocumentElement.FirstChild, d.OldXml);
+                },
+                d => {
+                    Assert.Equal(DiffType.Missing, d.Difference);
+                    Assert.Equal("/shop/note", d.XPath);
+                    Assert.Null(d.OldXml);
+                });
+        }
+
+        [Fact]
         public void IdNodeMatchesRecordsByTheirIdentifier() {
             XmlCompare compare = LoadShops();
             compare.Compare();
