@@ -119,14 +119,7 @@ namespace DotDiff {
                 throw new NullReferenceException("The Old Doc has to be referenced, please load it in"); }
             differences.Clear();
             toRemove.Clear();
-            if (nsMgr == null) {
-                // Built on the old document's name table, so prefixes the caller needs must be
-                // registered before comparing.
-                nsMgr = new XmlNamespaceManager(oldDoc.NameTable); }
-            if (xmlFunctions == null) {
-                // Created only once; later compares reuse it even if NsMgr is replaced.
-                xmlFunctions = new XmlFunctions(idNode, nsMgr); 
-            }
+            this.CreateFunctions();
             // Only the new document is walked, so nodes that exist only in the old document are
             // not reported.
             Compare(newDoc.DocumentElement);
@@ -136,8 +129,8 @@ namespace DotDiff {
         /// </summary>
         /// <param name="nodeToComapreFrom">Node to comapre from.</param>
         public void CompareFromNode(XmlNode nodeToComapreFrom) {
-            // Relies on the helper and manager set up by an earlier Compare. toRemove is left as
-            // it is.
+            // Sets up the helper and manager as Compare does. toRemove is left as it is.
+            this.CreateFunctions();
             differences.Clear();
             Compare(nodeToComapreFrom);
         }
@@ -220,6 +213,19 @@ namespace DotDiff {
                 this.differences.Remove(current);
             }
             this.toRemove.Clear();
+        }
+        /// <summary>
+        /// Creates the namespace manager and the xml functions when they are not referenced yet.
+        /// </summary>
+        private void CreateFunctions() {
+            if (nsMgr == null) {
+                // Built on the old document's name table, so prefixes the caller needs must be
+                // registered before comparing.
+                nsMgr = new XmlNamespaceManager(oldDoc.NameTable); }
+            if (xmlFunctions == null) {
+                // Created only once; later compares reuse it even if NsMgr is replaced.
+                xmlFunctions = new XmlFunctions(idNode, nsMgr); 
+            }
         }
         /// <summary>
         /// Compare the two loaded xml documents. Traverses the doc tree recursively.

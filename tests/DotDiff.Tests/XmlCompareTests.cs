@@ -54,6 +54,13 @@ namespace DotDiff.Tests {
         }
 
         [Fact]
+        public void CompareFromNodeComparesThatSubtreeOnly() {
+            XmlCompare compare = LoadShops();
+            compare.CompareFromNode(compare.NewDoc.DocumentElement.FirstChild);
+            Assert.Equal(new[] { "/shop/item[id=\"1\"]/name" }, compare.Differences.Select(d => d.XPath));
+        }
+
+        [Fact]
         public void GenerateDifferenceGraphComparesAndRebuildsAncestors() {
             XmlCompare compare = LoadShops();
             XmlDocument graph = compare.GenerateDifferenceGraph();
