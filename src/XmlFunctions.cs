@@ -197,10 +197,10 @@ namespace DotDiff {
         public void DeleteNode(XmlNode toDelete) {
             if (toDelete == null)
                 return;
-            // Clearing InnerXml empties the whole document, because the root's parent is the
-            // document itself.
+            // Removing all of the document's children empties the whole document, because the
+            // root's parent is the document itself.
             if (toDelete.OwnerDocument.DocumentElement == toDelete) {
-                toDelete.OwnerDocument.InnerXml = "";
+                toDelete.OwnerDocument.RemoveAll();
             } else {
                 toDelete.ParentNode.RemoveChild(toDelete);
             }

@@ -38,6 +38,40 @@ namespace DotDiff.Tests {
         }
 
         [Fact]
+        public void DeleteNodeRemovesANodeOrEmptiesTheDocument() {
+            XmlFunctions functions = Load("<r><a>1</a><b>2</b></r>", out XmlDocument doc);
+            functions.DeleteNode(doc.DocumentElement.FirstChild);
+            functions.DeleteNode(doc, "/r/c");
+            Assert.Equal("<r><b>2</b></r>", doc.OuterXml);
+            functions.DeleteNode(doc, "/r/b");
+            Assert.Equal("<r></r>", doc.OuterXml);
+            functions.DeleteNode(doc.DocumentElement);
+            Assert.Null(doc.DocumentElement);
+        }
+
+        [Fact]
+        public void TellsNodeKindsAndCopiesNodes() {
+            XmlFunctions functions = Load("<r><v>1</v><e /><g><a /></g><o k=\"x\"><id>1</id><n>Tea</n></o></r>", out XmlDocument doc);
+            XmlNode group = functions.GetChildElement(doc.DocumentElement, "g");
+            XmlNode record = functions.GetChildElement(doc.DocumentElement, "o");
+            Assert.True(functions.IsValue(functions.GetChildElement(doc.DocumentElement, "v")));
+            Assert.True(functions.IsValue(functions.GetChildElement(doc.DocumentElement, "e")));
+            Assert.True(functions.IsGroup(group) && !functions.IsObject(group) && !functions.IsValue(group));
+            Assert.True(functions.IsObject(record) && !functions.IsGroup(record));
+
+            XmlDocument target = new XmlDocument();
+            new XmlFunctions("id", functions.NsMgr).CopyNode(record.LastChild, target);
+            Assert.Equal("<r><o k=\"x\"><id>1</id></o></r>", target.OuterXml);
+            functions.CopyNodeWithId(record, target.DocumentElement);
+            functions.CopyEntireNode(record, target.DocumentElement);
+            Assert.Equal("<o k=\"x\"><id>1</id></o>", target.DocumentElement.ChildNodes[1].OuterXml);
+            XmlNode copy = target.DocumentElement.LastChild;
+            Assert.Equal(record.OuterXml, copy.OuterXml);
+            Assert.True(functions.CompareAttributes(record, copy));
+            Assert.False(functions.CompareAttributes(record, group));
+        }
+
+        [Fact]
         public void WritesIndentedXmlToStringAndFile() {
             Load("<shop><item>1</item></shop>", out XmlDocument doc);
             Assert.Equal("<shop>\n  <item>1</item>\n</shop>", XmlFunctions.WriteToString(doc).ReplaceLineEndings("\n"));
