@@ -148,7 +148,7 @@ namespace DotDiff {
                 // Null means this ancestor is not in docTo yet, so it is built here. Ancestors
                 // that already exist are reused.
                 if (copyToNode == null) {
-                    toCopy = doc.SelectSingleNode(tempXpath);
+                    toCopy = doc.SelectSingleNode(tempXpath, this.nsMgr);
                     copyToNode = docTo.CreateElement(toCopy.LocalName, toCopy.NamespaceURI);
                     // The identifier child is copied so the new ancestor matches the identifier
                     // predicate in later lookups.
@@ -211,7 +211,7 @@ namespace DotDiff {
         /// <param name="doc">Document that the node exists in.</param>
         /// <param name="xpath">XPath of the node to remove.</param>
         public void DeleteNode(XmlDocument doc, string xpath) {
-            XmlNode toDelete = doc.SelectSingleNode(xpath);
+            XmlNode toDelete = doc.SelectSingleNode(xpath, this.nsMgr);
             if (toDelete != null) {
                 toDelete.ParentNode.RemoveChild(toDelete);
             }
@@ -226,7 +226,7 @@ namespace DotDiff {
             // The relative path matches direct children only; childName may carry a prefix or a
             // predicate.
             string xpath = string.Format("./{0}", childName);
-            return current.SelectSingleNode(xpath);
+            return current.SelectSingleNode(xpath, this.nsMgr);
         }
         /// <summary>
         /// Gets the line number of a single node of an xml. If a node of the same xpath is found we can find the line number
@@ -440,7 +440,7 @@ namespace DotDiff {
                 prefix += ":";
             else
                 prefix = "";
-            return prefix + current.Name;
+            return prefix + current.LocalName;
         }
         /// <summary>
         /// Gets the x path attributes of a node. It will produce the xpath attributes with an id node AND outputting all 
@@ -472,7 +472,7 @@ namespace DotDiff {
                     if (childElement != null) {
                         if (xpath.Length > 1)
                             xpath.Append(" and ");
-                        xpath.AppendFormat("{0}=\"{1}\"", childElement.LocalName, childElement.InnerText);
+                        xpath.AppendFormat("{0}=\"{1}\"", GetNodeWithPrefix(childElement), childElement.InnerText);
                     }
                 }
             }

@@ -23,6 +23,17 @@ namespace DotDiff.Tests {
             compare.IdNode = "id";
             return compare;
         }
+        /// <summary>
+        /// A compare whose namespace manager maps prefix to uri, as a caller sets it up.
+        /// </summary>
+        private static XmlCompare LoadNamespaced(string prefix, string uri, string oldXml, string newXml) {
+            XmlCompare compare = new XmlCompare();
+            compare.LoadOldDocXml(oldXml);
+            compare.LoadNewDocXml(newXml);
+            compare.NsMgr = new XmlNamespaceManager(compare.OldDoc.NameTable);
+            compare.NsMgr.AddNamespace(prefix, uri);
+            return compare;
+        }
         #endregion
 
         #region Tests
@@ -89,6 +100,29 @@ namespace DotDiff.Tests {
             compare.UpdateDifferences();
             Assert.Equal(new[] { "/shop/item[id=\"3\"]" }, compare.Differences.Select(d => d.XPath));
             Assert.Equal("Green tea", compare.OldDoc.SelectSingleNode("/shop/item[id=\"1\"]/name").InnerText);
+        }
+
+        [Fact]
+        public void NamespacedDocumentsUseTheManagersPrefixes() {
+            XmlCompare prefixed = LoadNamespaced("p", "urn:p",
+                "<p:shop xmlns:p=\"urn:p\"><p:item><p:id>1</p:id><p:name>Tea</p:name></p:item></p:shop>",
+                "<p:shop xmlns:p=\"urn:p\"><p:item><p:id>1</p:id><p:name>Green tea</p:name></p:item><p:extra>x</p:extra></p:shop>");
+            prefixed.Compare();
+            Assert.Equal(new[] { "/p:shop/p:item/p:name", "/p:shop/p:extra" }, prefixed.Differences.Select(d => d.XPath));
+
+            XmlCompare compare = LoadNamespaced("s", "urn:s", OldShop.Replace("<shop>", "<shop xmlns=\"urn:s\">"),
+                NewShop.Replace("<shop>", "<shop xmlns=\"urn:s\">"));
+            compare.IdNode = "s:id";
+            compare.Compare();
+            Assert.Equal(new[] { "/s:shop/s:item[s:id=\"1\"]/s:name", "/s:shop/s:item[s:id=\"3\"]" },
+                compare.Differences.Select(d => d.XPath));
+            XmlDocument graph = compare.GenerateDifferenceGraph();
+            Assert.Equal("Green tea", graph.SelectSingleNode("/s:shop/s:item[s:id=\"1\"]/s:name", compare.NsMgr).InnerText);
+            Assert.NotNull(graph.SelectSingleNode("/s:shop/s:item[s:id=\"3\"]/s:name", compare.NsMgr));
+            Assert.Null(graph.SelectSingleNode("/s:shop/s:item[s:id=\"2\"]", compare.NsMgr));
+            compare.MergeAll();
+            compare.Compare();
+            Assert.Empty(compare.Differences);
         }
         #endregion
     }
