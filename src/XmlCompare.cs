@@ -149,8 +149,8 @@ namespace DotDiff {
                 // Builds the ancestors first, so the parent path selected below exists.
                 this.XmlFunctions.CopyNode(current.NewXml, newXmlGraphView);
                 // When the difference is the identifier node itself, CopyNode already copied it
-                // into its ancestor.
-                if (this.hasIdNode == false || current.XPath.EndsWith(this.IdNode) == false) {
+                // into its ancestor. The slash keeps names that only end alike, such as paid.
+                if (this.hasIdNode == false || current.XPath.EndsWith("/" + this.IdNode) == false) {
                     string parentXPath = this.XmlFunctions.GetParentXPath(current.XPath);
                     XmlNode parentNode = newXmlGraphView.SelectSingleNode(parentXPath, nsMgr);
                     this.XmlFunctions.CopyEntireNode(current.NewXml, parentNode);

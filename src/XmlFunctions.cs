@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace DotDiff {
@@ -127,7 +128,7 @@ namespace DotDiff {
             // Builds a path such as /root/item[id="3"]/name. Walking its prefixes creates each
             // ancestor that is missing from docTo.
             string currentXPath = GetXPath(toCopy, this.nsMgr, this.idNode);
-            string[] currentSplit = currentXPath.Split('/');
+            string[] currentSplit = SplitXPath(currentXPath);
             XmlNode currentCopy = docTo.DocumentElement;
             XmlDocument doc = toCopy.OwnerDocument;
             // The source lookup starts again from the root so that each prefix of the path can be
@@ -140,9 +141,9 @@ namespace DotDiff {
             // only ancestors are built. Example: "/a/b/c" splits into 4 pieces; the loop runs for
             // i=1 and 2 and selects "/a", then "/a/b".
             for(int i = 1; i < currentSplit.Length - 1; i++) {
-                // Moves index to the next slash; Substring keeps the path up to that slash but not
-                // including it.
-                index = currentXPath.IndexOf("/", index);
+                // Moves index past this segment to the slash after it; Substring keeps the path up
+                // to that slash but not including it.
+                index += currentSplit[i].Length;
                 tempXpath = currentXPath.Substring(0, index);
                 index++;
                 // Null means this ancestor is not in docTo yet, so it is built here. Ancestors
@@ -182,8 +183,8 @@ namespace DotDiff {
         public void CopyNodeWithId(XmlNode toCopy, XmlNode CopyTo) {
             XmlDocument doc = CopyTo.OwnerDocument;
             XmlNode newNode = doc.CreateElement(toCopy.LocalName, toCopy.NamespaceURI);
-            // Looks up a child literally named "id", whatever IdNode holds.
-            XmlNode idNode = GetChildElement(toCopy, "id");
+            // Looks up the child named by IdNode, as CopyNode does; none when IdNode is empty.
+            XmlNode idNode = string.IsNullOrEmpty(this.idNode) ? null : GetChildElement(toCopy, this.idNode);
             if (idNode != null) {
                 CopyEntireNode(idNode, newNode);
             }
@@ -282,8 +283,10 @@ namespace DotDiff {
         /// <returns>The parent X path.</returns>
         /// <param name="currentXPath">Current X path.</param>
         public string GetParentXPath(string currentXPath) {
-            // Drops the last segment, for example "/a/b/c" gives "/a/b".
-            int cutting = currentXPath.LastIndexOf("/");
+            // Drops the last segment, for example "/a/b/c" gives "/a/b". A slash inside a quoted
+            // value is not a segment break.
+            string[] steps = SplitXPath(currentXPath);
+            int cutting = currentXPath.Length - steps[steps.Length - 1].Length - 1;
             return currentXPath.Substring(0, cutting);
         }
         /// <summary>
@@ -387,7 +390,7 @@ namespace DotDiff {
             XmlNode childFirst = current.ChildNodes[0];
             if (childFirst == null) {
                 return true; }
-            if (childFirst.GetType() == typeof(XmlText)) {
+            if (childFirst.GetType() == typeof(XmlText) || childFirst.GetType() == typeof(XmlCDataSection)) {
                 return true; }
             return false;
         }
@@ -434,8 +437,10 @@ namespace DotDiff {
         /// <param name="current">Current.</param>
         private string GetNodeWithPrefix(XmlNode current) {
             // The prefix comes from nsMgr, so the generated paths select correctly only when
-            // evaluated with the same manager.
+            // evaluated with the same manager. A namespace it does not hold is named by its uri.
             string prefix = nsMgr.LookupPrefix(current.NamespaceURI);
+            if (prefix == null)
+                return string.Format("*[local-name()=\"{0}\" and namespace-uri()={1}]", current.LocalName, QuoteXPathValue(current.NamespaceURI));
             if (prefix != string.Empty)
                 prefix += ":";
             else
@@ -461,8 +466,8 @@ namespace DotDiff {
                 }
                 if (xpath.Length > 1)
                     xpath.Append(" and ");
-                // Values are inserted inside double quotes exactly as they are.
-                xpath.AppendFormat("@{0}=\"{1}\"", a.LocalName, a.Value);
+                // Prefixed attributes, such as xml:lang, are named through the manager.
+                xpath.AppendFormat("@{0}={1}", GetNodeWithPrefix(a), QuoteXPathValue(a.Value));
             }
             // The identifier child is added only for objects, so a value node's path matches by
             // name and attributes alone.
@@ -472,7 +477,7 @@ namespace DotDiff {
                     if (childElement != null) {
                         if (xpath.Length > 1)
                             xpath.Append(" and ");
-                        xpath.AppendFormat("{0}=\"{1}\"", GetNodeWithPrefix(childElement), childElement.InnerText);
+                        xpath.AppendFormat("{0}={1}", GetNodeWithPrefix(childElement), QuoteXPathValue(childElement.InnerText));
                     }
                 }
             }
@@ -482,6 +487,24 @@ namespace DotDiff {
                 return xpath.ToString();
             else
                 return "";
+        }
+        /// <summary>
+        /// Quotes a value for a predicate: in double quotes, in single quotes when it holds a double
+        /// quote, and joined with concat when it holds both.
+        /// </summary>
+        private string QuoteXPathValue(string value) {
+            if (value.Contains("\"") == false) {
+                return "\"" + value + "\""; }
+            if (value.Contains("'") == false) {
+                return "'" + value + "'"; }
+            return "concat(\"" + value.Replace("\"", "\", '\"', \"") + "\")";
+        }
+        /// <summary>
+        /// Splits an XPath at the slashes that are outside quoted values, so "/a/b[@c=\"d/e\"]" gives
+        /// "", "a" and "b[@c=\"d/e\"]".
+        /// </summary>
+        private string[] SplitXPath(string xpath) {
+            return Regex.Split(xpath, "/(?=(?:[^\"']|\"[^\"]*\"|'[^']*')*$)");
         }
         #endregion
         #region Static Functions

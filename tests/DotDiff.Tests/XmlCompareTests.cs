@@ -10,16 +10,25 @@ namespace DotDiff.Tests {
         #region Documents
         private const string OldShop = "<shop><item><id>1</id><name>Tea</name></item><item><id>2</id><name>Jam</name></item></shop>";
         private const string NewShop = "<shop><item><id>1</id><name>Green tea</name></item><item><id>2</id><name>Jam</name></item><item><id>3</id><name>Rice</name></item></shop>";
+        private const string OldLinks = "<shop><item url=\"a/b\" xml:lang=\"en\"><paid>1</paid></item></shop>";
+        private const string NewLinks = "<shop><item url=\"a/b\" xml:lang=\"en\"><paid>2</paid></item><item url=\"c/d\"><paid>3</paid></item></shop>";
         #endregion
 
         #region Helpers
         /// <summary>
+        /// A compare with both documents loaded.
+        /// </summary>
+        private static XmlCompare Load(string oldXml, string newXml) {
+            XmlCompare compare = new XmlCompare();
+            compare.LoadOldDocXml(oldXml);
+            compare.LoadNewDocXml(newXml);
+            return compare;
+        }
+        /// <summary>
         /// A compare of the two shops with records matched by their id child.
         /// </summary>
         private static XmlCompare LoadShops() {
-            XmlCompare compare = new XmlCompare();
-            compare.LoadOldDocXml(OldShop);
-            compare.LoadNewDocXml(NewShop);
+            XmlCompare compare = Load(OldShop, NewShop);
             compare.IdNode = "id";
             return compare;
         }
@@ -27,9 +36,7 @@ namespace DotDiff.Tests {
         /// A compare whose namespace manager maps prefix to uri, as a caller sets it up.
         /// </summary>
         private static XmlCompare LoadNamespaced(string prefix, string uri, string oldXml, string newXml) {
-            XmlCompare compare = new XmlCompare();
-            compare.LoadOldDocXml(oldXml);
-            compare.LoadNewDocXml(newXml);
+            XmlCompare compare = Load(oldXml, newXml);
             compare.NsMgr = new XmlNamespaceManager(compare.OldDoc.NameTable);
             compare.NsMgr.AddNamespace(prefix, uri);
             return compare;
@@ -39,9 +46,7 @@ namespace DotDiff.Tests {
         #region Tests
         [Fact]
         public void CompareReportsDifferentAndMissingNodes() {
-            XmlCompare compare = new XmlCompare();
-            compare.LoadOldDocXml("<shop><price cur=\"EUR\">5</price></shop>");
-            compare.LoadNewDocXml("<shop><price cur=\"EUR\">6</price><note>new</note></shop>");
+            XmlCompare compare = Load("<shop><price cur=\"EUR\">5</price></shop>", "<shop><price cur=\"EUR\">6</price><note>new</note></shop>");
             compare.Compare();
             Assert.Collection(compare.Differences,
                 d => {
@@ -77,6 +82,9 @@ namespace DotDiff.Tests {
             XmlDocument graph = compare.GenerateDifferenceGraph();
             Assert.Equal("<shop><item><id>1</id><name>Green tea</name></item><item><id>3</id><name>Rice</name></item></shop>",
                 graph.OuterXml);
+            XmlCompare links = Load(OldLinks, NewLinks);
+            links.IdNode = "id";
+            Assert.Equal(NewLinks, links.GenerateDifferenceGraph().OuterXml);
         }
 
         [Fact]
@@ -88,6 +96,10 @@ namespace DotDiff.Tests {
             Assert.Equal(NewShop, compare.OldDoc.OuterXml);
             compare.Compare();
             Assert.Empty(compare.Differences);
+            XmlCompare links = Load(OldLinks, NewLinks);
+            links.Compare();
+            links.MergeAll();
+            Assert.Equal(NewLinks, links.OldDoc.OuterXml);
         }
 
         [Fact]
@@ -104,11 +116,18 @@ namespace DotDiff.Tests {
 
         [Fact]
         public void NamespacedDocumentsUseTheManagersPrefixes() {
-            XmlCompare prefixed = LoadNamespaced("p", "urn:p",
-                "<p:shop xmlns:p=\"urn:p\"><p:item><p:id>1</p:id><p:name>Tea</p:name></p:item></p:shop>",
-                "<p:shop xmlns:p=\"urn:p\"><p:item><p:id>1</p:id><p:name>Green tea</p:name></p:item><p:extra>x</p:extra></p:shop>");
+            string oldXml = "<p:shop xmlns:p=\"urn:p\"><p:item><p:id>1</p:id><p:name>Tea</p:name></p:item></p:shop>";
+            string newXml = "<p:shop xmlns:p=\"urn:p\"><p:item><p:id>1</p:id><p:name>Green tea</p:name></p:item><p:extra>x</p:extra></p:shop>";
+            XmlCompare prefixed = LoadNamespaced("p", "urn:p", oldXml, newXml);
             prefixed.Compare();
             Assert.Equal(new[] { "/p:shop/p:item/p:name", "/p:shop/p:extra" }, prefixed.Differences.Select(d => d.XPath));
+            // A namespace missing from the manager is selected by its uri.
+            XmlCompare unregistered = Load(oldXml, newXml);
+            unregistered.Compare();
+            Assert.Equal(2, unregistered.Differences.Count);
+            unregistered.MergeAll();
+            unregistered.Compare();
+            Assert.Empty(unregistered.Differences);
 
             XmlCompare compare = LoadNamespaced("s", "urn:s", OldShop.Replace("<shop>", "<shop xmlns=\"urn:s\">"),
                 NewShop.Replace("<shop>", "<shop xmlns=\"urn:s\">"));

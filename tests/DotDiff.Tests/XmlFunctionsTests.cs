@@ -51,7 +51,7 @@ namespace DotDiff.Tests {
 
         [Fact]
         public void TellsNodeKindsAndCopiesNodes() {
-            XmlFunctions functions = Load("<r><v>1</v><e /><g><a /></g><o k=\"x\"><id>1</id><n>Tea</n></o></r>", out XmlDocument doc);
+            XmlFunctions functions = Load("<r><v>1</v><e /><g><a /></g><o k=\"x\"><id>1</id><n>Tea</n></o><c><![CDATA[a<b]]></c></r>", out XmlDocument doc);
             XmlNode group = functions.GetChildElement(doc.DocumentElement, "g");
             XmlNode record = functions.GetChildElement(doc.DocumentElement, "o");
             Assert.True(functions.IsValue(functions.GetChildElement(doc.DocumentElement, "v")));
@@ -60,15 +60,18 @@ namespace DotDiff.Tests {
             Assert.True(functions.IsObject(record) && !functions.IsGroup(record));
 
             XmlDocument target = new XmlDocument();
-            new XmlFunctions("id", functions.NsMgr).CopyNode(record.LastChild, target);
+            XmlFunctions withId = new XmlFunctions("id", functions.NsMgr);
+            withId.CopyNode(record.LastChild, target);
             Assert.Equal("<r><o k=\"x\"><id>1</id></o></r>", target.OuterXml);
-            functions.CopyNodeWithId(record, target.DocumentElement);
+            withId.CopyNodeWithId(record, target.DocumentElement);
             functions.CopyEntireNode(record, target.DocumentElement);
             Assert.Equal("<o k=\"x\"><id>1</id></o>", target.DocumentElement.ChildNodes[1].OuterXml);
             XmlNode copy = target.DocumentElement.LastChild;
             Assert.Equal(record.OuterXml, copy.OuterXml);
             Assert.True(functions.CompareAttributes(record, copy));
             Assert.False(functions.CompareAttributes(record, group));
+            functions.CopyEntireNode(functions.GetChildElement(doc.DocumentElement, "c"), target.DocumentElement);
+            Assert.Equal("<c>a&lt;b</c>", target.DocumentElement.LastChild.OuterXml);
         }
 
         [Fact]
