@@ -345,16 +345,13 @@ namespace DotDiff {
         /// <returns>The x path.</returns>
         /// <param name="current">Current node we are using to produce a XPath.</param>
         /// <param name="ns">Ns.</param>
-        public string GetXPath(XmlNode current, System.Xml.XmlNamespaceManager ns, string IdNode) {
+        public string GetXPath(XmlNode current, XmlNamespaceManager ns, string IdNode) {
             string result = "";
             // Walks up to the document node, prepending each step, so the result is an absolute
             // path.
             for (XmlNode n = current; n.Name != "#document"; n = n.ParentNode) {
                 string currentName = GetNodeWithPrefix(n);
-                string attr = (string.IsNullOrEmpty(IdNode))
-                        ? this.GetXPathAttributes(n)
-                        : this.GetXPathAttributes(n); 
-                result = "/" + currentName + attr + result;
+                result = "/" + currentName + this.GetXPathAttributes(n) + result;
             }
             return result;
         }
@@ -402,8 +399,7 @@ namespace DotDiff {
         private XmlNode GetChildNodeByName(XmlNode current, string name) {
             if (current == null) {
                 return null; }
-            XmlNode parent = current;
-            foreach (XmlNode child in parent.ChildNodes) {
+            foreach (XmlNode child in current.ChildNodes) {
                 if (child.Attributes["name"] != null) {
                     if (child.Attributes["name"].Value == name) {
                         return child; }
@@ -443,8 +439,6 @@ namespace DotDiff {
                 return string.Format("*[local-name()=\"{0}\" and namespace-uri()={1}]", current.LocalName, QuoteXPathValue(current.NamespaceURI));
             if (prefix != string.Empty)
                 prefix += ":";
-            else
-                prefix = "";
             return prefix + current.LocalName;
         }
         /// <summary>
@@ -529,7 +523,6 @@ namespace DotDiff {
         /// <param name="doc">Document.</param>
         public static string WriteToString(XmlDocument doc) {
             try {
-                string output = null;
                 // Initial capacity is a guess; the builder grows if the indented output is longer.
                 StringBuilder builder = new StringBuilder(doc.InnerXml.Length + 50);
                 using (TextWriter writer = new StringWriter(builder)) {
@@ -537,9 +530,8 @@ namespace DotDiff {
                     XTRWriter.Formatting = Formatting.Indented;
                     doc.WriteTo(XTRWriter);
                     XTRWriter.Flush();
-                    output = builder.ToString();
+                    return builder.ToString();
                 }
-                return output;
             } catch (Exception ex) {
                 // Any failure is wrapped, with the cause kept as the inner exception.
                 throw new Exception("cannot write the XML to string", ex);
