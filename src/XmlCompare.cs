@@ -235,10 +235,9 @@ namespace DotDiff {
             if (node.GetType() != typeof(XmlElement)) {
                 return; }
             XmlNode nodeFrom = null;
-            bool isEqual = false;
             // Value nodes are compared by text; other nodes only need the same path to exist in
             // the old document.
-            isEqual = (xmlFunctions.IsValue(node)) ? this.FindValue(node, ref nodeFrom) : this.FindTable(node); 
+            bool isEqual = (xmlFunctions.IsValue(node)) ? this.FindValue(node, ref nodeFrom) : this.FindTable(node); 
             // On a mismatch the subtree is recorded once and its children are not visited.
             if (isEqual == false) {
                 DiffInstance addition = new DiffInstance();
